@@ -91,7 +91,7 @@ namespace TalleTor
         }
         public static InstallerUpdate Fetch(string platform, string currentVersion)
         {
-            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; var request = (HttpWebRequest)WebRequest.Create(Endpoint);
+            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; var request = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("TALLETOR_UPDATE_ENDPOINT") ?? Endpoint);
             // With redirects off, a 3xx response comes back as a response, and the status check
             // below rejects it.
             request.Method = "GET"; request.Accept = "application/json"; request.AllowAutoRedirect = false; request.Timeout = request.ReadWriteTimeout = TimeoutMilliseconds; request.Headers[HttpRequestHeader.CacheControl] = "no-cache";
@@ -240,7 +240,7 @@ namespace TalleTor
             ulong available, total, free; if (!GetDiskFreeSpaceEx(directory, out available, out total, out free)) throw new IOException("Не удалось проверить свободное место Windows для «" + purpose + "»: " + destination + " (код " + System.Runtime.InteropServices.Marshal.GetLastWin32Error() + ").");
             CheckAvailable(destination, required, available, purpose, log);
         }
-        internal static void CheckAvailable(string path, long required, ulong available, string purpose, Action<string> log)
+        internal static void CheckAvailable(string path, long required, ulong available, string purpose, Action<string> log = null)
         {
             // Required is rounded up and available rounded down, so the message never overstates
             // the room. For example, 1,500,000 bytes reads as 2 MiB needed and 1 MiB available.

@@ -89,7 +89,7 @@ namespace TalleTor {
 					Require(rejected, "Archive path rejected: " + invalid);
 				}
 				Require(Bundle.SafeDestination(@"C:\Temp\WeltSelfTest",
-					"scripts/run-step.sh").EndsWith(@"scripts\run-step.sh"),
+					"scripts/run-step.sh").EndsWith(Path.Combine("scripts", "run-step.sh")),
 					"Valid archive path");
 				// A trailing backslash is doubled before the closing quote, so Windows argv
 				// parsing does not read it as an escaped quote.
@@ -308,7 +308,7 @@ namespace TalleTor {
 					"Version: 0.6.0\r\n" +
 					"Recovery fixture: " + recoveryFixture + "\r\nRemoved extraction: " + ownRoot +
 					"\r\nFiles: " + bundle.Entries.Length + "\r\nBundle SHA256: " +
-					"bc61b452afbfdb482ade17f32fce18b4f1b1d0ce9e29ef053505a96108cb0a3b");
+					"217fb59e8bc47807005196ba0529404e4cef73496a1c8c8733e3edd83cb978db");
 				return 0;
 			} catch(Exception e) {
 				File.WriteAllText(output, "FAIL: " + e);

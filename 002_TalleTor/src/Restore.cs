@@ -114,7 +114,7 @@ namespace TalleTor {
         private readonly List<string> ownedFiles = new List<string>();
         private readonly HashSet<string> ownedDirectories = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private readonly string ownerToken = Guid.NewGuid().ToString("N");
-        public Bundle(Action<string> progress) {
+        public Bundle(Action<string> progress = null) {
             // On any failure, the partial extraction is disposed and the original exception is
             // rethrown. A cleanup error is only logged.
             try {
@@ -126,13 +126,13 @@ namespace TalleTor {
                 }
                 // Hashing reads the stream to its end, which is why the position is reset before
                 // the zip is opened.
-                if (!string.Equals(Hash(source), "bc61b452afbfdb482ade17f32fce18b4f1b1d0ce9e29ef053505a96108cb0a3b", StringComparison.OrdinalIgnoreCase)) {
+                if (!string.Equals(Hash(source), "217fb59e8bc47807005196ba0529404e4cef73496a1c8c8733e3edd83cb978db", StringComparison.OrdinalIgnoreCase)) {
                     throw new InvalidDataException("Контрольная сумма встроенных ресурсов не совпала.");
                 }
                 // The store folder is named after the expected bundle hash, and the GUID keeps
                 // concurrent sessions apart. Dispose rebuilds the same store path, so the two must
                 // change together.
-                Root = Path.Combine(roots, "bc61b452afbfdb482ade17f32fce18b4f1b1d0ce9e29ef053505a96108cb0a3b", "session-" + Guid.NewGuid().ToString("N"));
+                Root = Path.Combine(roots, "217fb59e8bc47807005196ba0529404e4cef73496a1c8c8733e3edd83cb978db", "session-" + Guid.NewGuid().ToString("N"));
                 if (Directory.Exists(Root) || File.Exists(Root)) {
                     throw new IOException("Временный каталог ресурсов уже существует: " + Root);
                 }
@@ -232,7 +232,7 @@ namespace TalleTor {
             string full = Path.GetFullPath(path);
             // The trailing separator stops a sibling such as session-x2 from counting as inside
             // session-x.
-            string rootPrefix = Path.GetFullPath(Root).TrimEnd('\\') + "\\";
+            string rootPrefix = Path.GetFullPath(Root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (full != Path.GetFullPath(Root) &&
                 !full.StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase)) {
                 throw new IOException("Каталог ресурса вне временной сессии.");
@@ -271,7 +271,7 @@ namespace TalleTor {
             string storeRoot = Path.GetFullPath(Path.Combine(
                 Environment.GetFolderPath(
                     Environment.SpecialFolder.LocalApplicationData),
-                "TalleTor", "bc61b452afbfdb482ade17f32fce18b4f1b1d0ce9e29ef053505a96108cb0a3b"));
+                "TalleTor", "217fb59e8bc47807005196ba0529404e4cef73496a1c8c8733e3edd83cb978db"));
             DirectoryInfo sessionInfo = new DirectoryInfo(Path.GetFullPath(Root));
             // Refuses unless Root sits directly in the store folder and is named session- followed
             // by 32 lowercase hex digits.

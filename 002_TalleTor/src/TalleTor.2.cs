@@ -252,6 +252,18 @@ printf '%s\n' WELT_REBOOT_SAFE
         }
     }
 
+    /// <summary>
+    /// One root console session on a head unit: RootConsole.Execute connects, requests root,
+    /// confirms UID 0 and only then runs the command.
+    /// </summary>
+    public interface IRootConsoleConnection : IDisposable
+    {
+        void Connect(string ip);
+        void EnsureRoot();
+        string Uid();
+        RootConsoleResult Execute(string command);
+    }
+
     public sealed class AdbRootConsoleConnection : IRootConsoleConnection
     {
         private readonly AdbTransport transport;

@@ -278,6 +278,18 @@ namespace TalleTor
         internal readonly bool CleanDataLocalTmp;
         internal readonly bool SkipBackup;
         /// <summary>
+        /// clean-tmp and skip-backup are run flags, never components. Skip-backup needs at least
+        /// one component and is refused with adb-autostart, before any device call.
+        /// </summary>
+        internal InstallationOptions(string[] selection)
+        {
+            CleanDataLocalTmp = selection.Contains(ComponentNames.CleanTmpId);
+            SkipBackup = selection.Contains(ComponentNames.SkipBackupId);
+            Components = selection.Where(id => id != ComponentNames.CleanTmpId && id != ComponentNames.SkipBackupId).Distinct(StringComparer.Ordinal).ToArray();
+            if (SkipBackup && Components.Length == 0) throw new ArgumentException("Выберите компонент для установки без резервной копии.");
+            if (SkipBackup && Components.Contains("adb-autostart")) throw new ArgumentException(ComponentNames.SkipBackupConflict);
+        }
+        /// <summary>
         /// With the tmp cleanup flag set, clean-tmp is reported as a step ahead of the components.
         /// </summary>
         internal string[] ReportSteps() { return CleanDataLocalTmp ? new[] { ComponentNames.CleanTmpId }.Concat(Components).ToArray() : Components; }

@@ -200,7 +200,7 @@ namespace TalleTor
                         // OR-ing adds TLS 1.2 to the protocols the process already allows without
                         // removing any. This setting is process-wide.
                         ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-                        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Endpoint);
+                        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("TALLETOR_REPORT_ENDPOINT") ?? Endpoint);
                         request.Method = "POST"; request.ContentType = "application/json; charset=utf-8";
                         // With redirects off, a 3xx response reaches the status check below and
                         // counts as a failed attempt.
