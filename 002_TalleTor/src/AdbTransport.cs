@@ -119,8 +119,9 @@ namespace TalleTor
             ip = ValidateIp(address);
             Serial = ip + ":5555";
             log("Подключение к ГУ " + Serial + "…");
-            string output = Run(new[] { "connect", Serial }, 30000, null);
-            if (!output.Contains("connected to")) throw new IOException("ГУ " + Serial + " не ответила по ADB: " + output.Trim());
+            int status;
+            string output = Run(new[] { "connect", Serial }, 30000, null, out status);
+            if (status != 0 || !output.Contains("connected to")) throw new IOException("ГУ " + Serial + " не ответила по ADB: " + output.Trim());
             WaitForDevice(30000);
             Identity = ReadIdentity();
             Identity.RequireComplete();

@@ -10,7 +10,7 @@ mkdir -p "$root/dev/block/by-name"
 for spec in rootfs:10:64 rootfsb:11:64 reserved:7:14; do
   name=${spec%%:*} minor=${spec#*:}; mib=${minor#*:} minor=${minor%%:*}
   block=mmcblk0p$minor
-  yes "TALLETOR STAND-IN $name $block" | head -c $((mib * 1048576)) > "$root/dev/block/$block"
+  yes "TALLETOR STAND-IN $name $block" 2>/dev/null | head -c $((mib * 1048576)) > "$root/dev/block/$block"
   ln -sfn "../$block" "$root/dev/block/by-name/$name"
   mkdir -p "$root/sys/class/block/$block"
   echo "179:$minor" > "$root/sys/class/block/$block/dev"

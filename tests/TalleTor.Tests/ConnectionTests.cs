@@ -25,6 +25,13 @@ namespace TalleTor.Tests
         }
 
         [Fact]
+        public void SilentAddressFailsWithAMessage()
+        {
+            IOException failure = Assert.Throws<IOException>(() => new AdbTransport(rig.Bundle, line => { }).Connect("192.168.77.3"));
+            Assert.StartsWith("ГУ 192.168.77.3:5555 не ответила по ADB", failure.Message);
+        }
+
+        [Fact]
         public void RemoteFailuresKeepTheirForms()
         {
             using (AdbTransport adb = rig.Connect())
