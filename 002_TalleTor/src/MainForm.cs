@@ -244,17 +244,6 @@ namespace TalleTor
             }
         }
 
-        protected override void OnFormClosing(FormClosingEventArgs e)
-        {
-            // The running job still uses adb.exe from the extracted bundle.
-            if (busy && e.CloseReason == CloseReason.UserClosing)
-            {
-                e.Cancel = true;
-                Warn("Дождитесь завершения текущей операции.");
-            }
-            base.OnFormClosing(e);
-        }
-
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
             if (updateCheck != null) updateCheck.Dispose();
