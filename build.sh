@@ -15,6 +15,8 @@ bin=002_TalleTor/bin/Release/net48
 gcc -shared -fPIC -O2 -o "$bin/libtalletor-kernel32.so" stubs/kernel32/kernel32.c
 cp "$bin/libtalletor-kernel32.so" tests/TalleTor.Tests/bin/Release/net48/
 if [ "${1:-}" = test ]; then
+  # PowerShell 7 runs the recovery kit's Restore.ps1 in the tests, which look for build/pwsh/pwsh.
+  [ -x "$out/pwsh/pwsh" ] || dotnet tool install PowerShell --version 7.6.10 --tool-path "$out/pwsh" >/dev/null
   # xunit's console runner under Mono, inside the rig (stand-in head unit, servers and Xvfb).
   runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
   stubs/rig mono "$runner" tests/TalleTor.Tests/bin/Release/net48/TalleTor.Tests.dll -parallel none -noshadow -xml "$out/test-results.xml"

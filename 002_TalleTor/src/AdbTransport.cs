@@ -343,10 +343,8 @@ namespace TalleTor
         /// </summary>
         public void RebootAndWait(bool ensureRoot, string checkedStage)
         {
-            string result;
-            try { result = Shell(RebootSafety.Command(checkedStage), 60000); }
-            catch (IOException e) { throw new IOException(RebootSafety.IsBlockedFailure(e) ? e.Message : "WELT_REBOOT_BLOCKED: " + e.Message, e); }
-            RebootSafety.RequireSafe(result);
+            // A blocked check fails as "ADB: WELT_REBOOT_BLOCKED: ...", the form RebootSafety reads.
+            RebootSafety.RequireSafe(Shell(RebootSafety.Command(checkedStage), 60000));
             log("Перезагрузка ГУ…");
             Device(new[] { "reboot" }, 60000);
             Thread.Sleep(3000);

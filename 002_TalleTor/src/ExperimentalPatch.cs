@@ -102,7 +102,7 @@ namespace TalleTor {
                     string receiptPath=LocalPath(ReadyReceipt);
                     // A valid receipt is 64 hex digits and a newline. The size is capped before
                     // reading it.
-                    if (!File.Exists(receiptPath) || new FileInfo(receiptPath).Length > 80) throw InvalidBackup();
+                    if (new FileInfo(receiptPath).Length > 80) throw InvalidBackup();
                     acknowledgement = File.ReadAllText(receiptPath).TrimEnd('\r','\n');
                     // The index is checked against the receipt hash, then every file is rehashed
                     // before anything is sent to the device.
@@ -227,7 +227,6 @@ namespace TalleTor {
         private FileRecord[] ReadLocalIndex(string acknowledgement) {
             if (!Sha256.IsMatch(acknowledgement)) throw InvalidBackup();
             string indexPath=LocalPath(IndexPath);
-            if (!File.Exists(indexPath)) throw InvalidBackup();
             // The size comes from the file itself, so only the hash check constrains the index.
             var indexRecord=new FileRecord(IndexPath,new FileInfo(indexPath).Length.ToString(CultureInfo.InvariantCulture),acknowledgement,kind);
             VerifyLocal(indexRecord);
@@ -266,7 +265,7 @@ namespace TalleTor {
         }
         private void VerifyLocal(FileRecord entry) {
             string path=LocalPath(entry.Name);
-            if (!File.Exists(path) || new FileInfo(path).Length != entry.Size || Bundle.HashFile(path) != entry.Hash) throw InvalidBackup();
+            if (new FileInfo(path).Length != entry.Size || Bundle.HashFile(path) != entry.Hash) throw InvalidBackup();
         }
         /// <summary>
         /// Rejects a reparse point on the file or on any parent folder up to the root, so a link

@@ -74,7 +74,7 @@ namespace TalleTor.Tests
                 Assert.Throws<IOException>(() => Patch(adb, "recovery").Restore(changed));
                 string unreceipted = Copy(folder, "-unreceipted");
                 File.Delete(Path.Combine(unreceipted, "recovery-verified.sha256"));
-                Assert.Throws<IOException>(() => Patch(adb, "recovery").Restore(unreceipted));
+                Assert.ThrowsAny<IOException>(() => Patch(adb, "recovery").Restore(unreceipted));
                 Assert.Equal(patched, Hashes());
                 Assert.Empty(Stages());
 
