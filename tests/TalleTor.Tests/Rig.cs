@@ -66,7 +66,9 @@ namespace TalleTor.Tests
                         finally { Window.Set(form, "bundle", null); form.Close(); }
                     });
                 };
-                Application.Run(form);
+                // A window that never shows its first frame ends the test instead of the run.
+                using (new System.Threading.Timer(delegate { failure = failure ?? new TimeoutException("window check timed out"); form.BeginInvoke((Action)form.Close); }, null, 600000, System.Threading.Timeout.Infinite))
+                    Application.Run(form);
                 if (failure != null) throw new Exception("window check failed", failure);
             }
         }
