@@ -26,7 +26,6 @@ namespace TalleTor
         };
         private readonly Bundle bundle;
         private readonly Action<string> log;
-        private string ip;
         private string owner;
         // Files of the current stage with their hashes, for the early cleanup of this session.
         private readonly Dictionary<string, string> uploaded = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -116,8 +115,7 @@ namespace TalleTor
 
         public void Connect(string address)
         {
-            ip = ValidateIp(address);
-            Serial = ip + ":5555";
+            Serial = ValidateIp(address) + ":5555";
             log("Подключение к ГУ " + Serial + "…");
             int status;
             string output = Run(new[] { "connect", Serial }, 30000, null, out status);
@@ -378,10 +376,8 @@ namespace TalleTor
         public Dictionary<string, object> ReadCarServiceDiagnostic(Bundle payload, string directory)
         {
             Payload carService = payload.Get("carservice");
-            string[] fields = Shell("CLASSPATH=" + ShellQuote(Stage + "/TalleTorHelper.jar") + " app_process / TalleTorHelper hash " + ShellQuote(carService.target) + " && wc -c < " + ShellQuote(carService.target), 30000)
-                .Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            string hash = fields[0];
-            long size = long.Parse(fields[fields.Length - 1], CultureInfo.InvariantCulture);
+            string hash = RemoteHash(carService.target);
+            long size = long.Parse(Shell("wc -c < " + ShellQuote(carService.target), 30000).Trim(), CultureInfo.InvariantCulture);
             if (hash == carService.sha256 || (carService.originalHashes ?? new string[0]).Contains(hash)) return null;
             if (size > 2 * 1024 * 1024) throw new IOException("Файл carService слишком большой для отчёта.");
             string local = Path.Combine(directory, "carservice-diagnostic.bin");
