@@ -32,7 +32,7 @@ namespace TalleTor.Tests
                 Assert.True(after.Completed);
                 Assert.All(ids, id => Assert.True(after.States[id].Current, id));
             }
-            Assert.Empty(Directory.GetDirectories(rig.Device("data/local/tmp"), "talletor-*"));
+            Assert.Empty(rig.Stages());
         }
 
         [Fact]

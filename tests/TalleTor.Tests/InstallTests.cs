@@ -13,11 +13,7 @@ namespace TalleTor.Tests
         public InstallTests(RigFixture rig) { this.rig = rig; RigFixture.Stub("rig-device", "restart"); }
         public void Dispose() { RigFixture.Stub("rig-device", "restart"); }
 
-        private static string[] Backups()
-        {
-            string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "TalleTorBackups");
-            return Directory.Exists(root) ? Directory.GetDirectories(root) : new string[0];
-        }
+        private static string[] Backups() { return RigFixture.Folders(RigFixture.BackupRoot); }
 
         private string Prop(AdbTransport adb, string name) { return adb.Shell("getprop " + name, 10000).Trim(); }
 
@@ -62,7 +58,7 @@ namespace TalleTor.Tests
                 Assert.Equal("Asia/Yekaterinburg", Prop(adb, "persist.sys.timezone"));
                 Assert.Equal("ru-RU", Prop(adb, "persist.sys.locale"));
                 Assert.Contains("com.welt.launcher", adb.Shell("pm query-home", 10000));
-                Assert.Empty(Directory.GetDirectories(rig.Device("data/local/tmp"), "talletor-*"));
+                Assert.Empty(rig.Stages());
                 ComponentAuditSnapshot after = ComponentAudit.Check(adb, rig.Bundle, null);
                 Assert.All(ids, id => Assert.True(after.States[id].Current, id));
             }
@@ -105,7 +101,7 @@ namespace TalleTor.Tests
                 Assert.True((InstallSpaceFailure.Description(failure) ?? "").StartsWith("На ГУ недостаточно свободного места."), failure.ToString());
             }
             Assert.Equal(original, Bundle.HashFile(rig.Device(settings)));
-            Assert.True(Directory.GetDirectories(rig.Device("data/local/tmp"), "talletor-*").Length == 0, string.Join("\n", rig.Log));
+            Assert.Empty(rig.Stages());
         }
     }
 }

@@ -29,12 +29,11 @@ namespace TalleTor.Tests
         [Fact]
         public void RestorePutsTheSettingsBack()
         {
-            string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "TalleTorBackups");
-            string[] before = Directory.Exists(root) ? Directory.GetDirectories(root) : new string[0];
+            string[] before = RigFixture.Folders(RigFixture.BackupRoot);
             string target = rig.Device(rig.Bundle.Get("settings").target), original = Bundle.HashFile(target);
             using (AdbTransport adb = rig.Connect())
                 adb.Install(new InstallationOptions(new[] { "settings" }), ComponentAudit.Check(adb, rig.Bundle, null), null, false, text => { });
-            string kit = Directory.GetDirectories(root).Except(before).Single(), broken = kit + "-broken";
+            string kit = RigFixture.Folders(RigFixture.BackupRoot).Except(before).Single(), broken = kit + "-broken";
             Assert.StartsWith("0 ", Restore(kit, "-ValidateOnly"));
             Directory.CreateDirectory(broken + "/tools");
             foreach (string file in Directory.GetFiles(kit, "*", SearchOption.AllDirectories)) File.Copy(file, broken + file.Substring(kit.Length));

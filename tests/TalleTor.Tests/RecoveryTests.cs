@@ -18,7 +18,6 @@ namespace TalleTor.Tests
         public void Dispose() { RigFixture.Stub("rig-device", "restart"); }
 
         private string[] Hashes() { return Partitions.Select(p => Bundle.HashFile(rig.Device(p))).ToArray(); }
-        private string[] Stages() { return Directory.GetDirectories(rig.Device("data/local/tmp"), "talletor-*"); }
 
         private ExperimentalPatch Patch(AdbTransport adb, string kind) { return new ExperimentalPatch(adb, rig.Bundle, line => { lock (rig.Log) rig.Log.Add(line); }, text => { }, kind); }
 
@@ -66,7 +65,7 @@ namespace TalleTor.Tests
                     rootfs.Read(bytes, 0, 4);
                     Assert.Equal("RCV1", System.Text.Encoding.ASCII.GetString(bytes));
                 }
-                Assert.Empty(Stages());
+                Assert.Empty(rig.Stages());
 
                 // One changed byte, or no receipt, is refused before anything reaches the head unit.
                 string changed = Copy(folder, "-changed");
@@ -76,11 +75,11 @@ namespace TalleTor.Tests
                 File.Delete(Path.Combine(unreceipted, "recovery-verified.sha256"));
                 Assert.ThrowsAny<IOException>(() => Patch(adb, "recovery").Restore(unreceipted));
                 Assert.Equal(patched, Hashes());
-                Assert.Empty(Stages());
+                Assert.Empty(rig.Stages());
 
                 Patch(adb, "recovery").Restore(folder);
                 Assert.Equal(original, Hashes());
-                Assert.Empty(Stages());
+                Assert.Empty(rig.Stages());
             }
         }
 
@@ -88,20 +87,19 @@ namespace TalleTor.Tests
         public void PatchRefusesAnotherModel()
         {
             RigFixture.Stub("rig-device", "restart --model CQ1302");
-            string[] before = Directory.Exists(ExperimentalPatch.BackupRoot("bootmonitor")) ? Directory.GetDirectories(ExperimentalPatch.BackupRoot("bootmonitor")) : new string[0];
+            string[] before = RigFixture.Folders(ExperimentalPatch.BackupRoot("bootmonitor"));
             string[] original = Hashes();
             using (AdbTransport adb = rig.Connect())
                 Assert.Throws<IOException>(() => Patch(adb, "bootmonitor").Apply(false));
             Assert.Equal(original, Hashes());
-            Assert.Empty(Stages());
-            Assert.Equal(before, Directory.Exists(ExperimentalPatch.BackupRoot("bootmonitor")) ? Directory.GetDirectories(ExperimentalPatch.BackupRoot("bootmonitor")) : new string[0]);
+            Assert.Empty(rig.Stages());
+            Assert.Equal(before, RigFixture.Folders(ExperimentalPatch.BackupRoot("bootmonitor")));
         }
 
         [Fact]
         public void StoppedLauncherInstallIsCompletedFromItsBackup()
         {
-            string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "TalleTorBackups");
-            string[] before = Directory.Exists(root) ? Directory.GetDirectories(root) : new string[0];
+            string[] before = RigFixture.Folders(RigFixture.BackupRoot);
             using (AdbTransport adb = rig.Connect())
             {
                 // The window closing mid-run disposes the session (MainForm.OnFormClosed) just
@@ -109,9 +107,9 @@ namespace TalleTor.Tests
                 Assert.ThrowsAny<IOException>(() => adb.Install(new InstallationOptions(new[] { "launcher" }), null, null, false,
                     text => { if (text == ComponentNames.Get("reboot-check")) adb.Dispose(); }));
             }
-            Assert.Single(Stages());
-            Assert.True(File.Exists(Path.Combine(Stages()[0], "backups/backup.tar")));
-            string folder = Directory.GetDirectories(root).Except(before).Single();
+            Assert.Single(rig.Stages());
+            Assert.True(File.Exists(Path.Combine(rig.Stages()[0], "backups/backup.tar")));
+            string folder = RigFixture.Folders(RigFixture.BackupRoot).Except(before).Single();
             using (AdbTransport adb = rig.Connect())
             {
                 Assert.DoesNotContain("com.welt.launcher", adb.Shell("pm query-home", 10000));
@@ -121,12 +119,12 @@ namespace TalleTor.Tests
                 string other = Copy(folder, "-other"), json = Path.Combine(other, "restore.json");
                 File.WriteAllText(json, File.ReadAllText(json).Replace(adb.Identity.serial, "TU0000000002"));
                 Assert.Throws<IOException>(() => PendingLauncher.Complete(adb, rig.Bundle, other, line => { }));
-                Assert.Single(Stages());
+                Assert.Single(rig.Stages());
 
                 PendingLauncher.Complete(adb, rig.Bundle, folder, line => { lock (rig.Log) rig.Log.Add(line); });
                 Assert.Contains("com.welt.launcher", adb.Shell("pm query-home", 10000));
             }
-            Assert.Empty(Stages());
+            Assert.Empty(rig.Stages());
         }
     }
 }

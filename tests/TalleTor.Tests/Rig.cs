@@ -26,6 +26,18 @@ namespace TalleTor.Tests
 
         public string Device(string path) { return Path.Combine(Environment.GetEnvironmentVariable("RIG_DEVICE"), path.TrimStart('/')); }
 
+        /// <summary>
+        /// The installer's session folders left in the head unit's /data/local/tmp.
+        /// </summary>
+        public string[] Stages() { return Directory.GetDirectories(Device("data/local/tmp"), "talletor-*"); }
+
+        public static readonly string BackupRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "TalleTorBackups");
+
+        /// <summary>
+        /// The folders under root, none when it does not exist yet.
+        /// </summary>
+        public static string[] Folders(string root) { return Directory.Exists(root) ? Directory.GetDirectories(root) : new string[0]; }
+
         public AdbTransport Connect()
         {
             AdbTransport adb = new AdbTransport(Bundle, line => { lock (Log) Log.Add(line); });
