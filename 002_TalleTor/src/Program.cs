@@ -308,7 +308,7 @@ namespace TalleTor {
 					"Version: 0.6.0\r\n" +
 					"Recovery fixture: " + recoveryFixture + "\r\nRemoved extraction: " + ownRoot +
 					"\r\nFiles: " + bundle.Entries.Length + "\r\nBundle SHA256: " +
-					"217fb59e8bc47807005196ba0529404e4cef73496a1c8c8733e3edd83cb978db");
+					"613fd6164a25aa8b8a6ad341d86066d201744e6e9ea035e226a5285855a1cc9d");
 				return 0;
 			} catch(Exception e) {
 				File.WriteAllText(output, "FAIL: " + e);

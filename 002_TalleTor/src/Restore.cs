@@ -126,13 +126,13 @@ namespace TalleTor {
                 }
                 // Hashing reads the stream to its end, which is why the position is reset before
                 // the zip is opened.
-                if (!string.Equals(Hash(source), "217fb59e8bc47807005196ba0529404e4cef73496a1c8c8733e3edd83cb978db", StringComparison.OrdinalIgnoreCase)) {
+                if (!string.Equals(Hash(source), "613fd6164a25aa8b8a6ad341d86066d201744e6e9ea035e226a5285855a1cc9d", StringComparison.OrdinalIgnoreCase)) {
                     throw new InvalidDataException("Контрольная сумма встроенных ресурсов не совпала.");
                 }
                 // The store folder is named after the expected bundle hash, and the GUID keeps
                 // concurrent sessions apart. Dispose rebuilds the same store path, so the two must
                 // change together.
-                Root = Path.Combine(roots, "217fb59e8bc47807005196ba0529404e4cef73496a1c8c8733e3edd83cb978db", "session-" + Guid.NewGuid().ToString("N"));
+                Root = Path.Combine(roots, "613fd6164a25aa8b8a6ad341d86066d201744e6e9ea035e226a5285855a1cc9d", "session-" + Guid.NewGuid().ToString("N"));
                 if (Directory.Exists(Root) || File.Exists(Root)) {
                     throw new IOException("Временный каталог ресурсов уже существует: " + Root);
                 }
@@ -271,7 +271,7 @@ namespace TalleTor {
             string storeRoot = Path.GetFullPath(Path.Combine(
                 Environment.GetFolderPath(
                     Environment.SpecialFolder.LocalApplicationData),
-                "TalleTor", "217fb59e8bc47807005196ba0529404e4cef73496a1c8c8733e3edd83cb978db"));
+                "TalleTor", "613fd6164a25aa8b8a6ad341d86066d201744e6e9ea035e226a5285855a1cc9d"));
             DirectoryInfo sessionInfo = new DirectoryInfo(Path.GetFullPath(Root));
             // Refuses unless Root sits directly in the store folder and is named session- followed
             // by 32 lowercase hex digits.

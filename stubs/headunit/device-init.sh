@@ -44,7 +44,6 @@ printf 'install_non_market_apps=1\n' > "$S/settings/secure"
 echo com.android.launcher3/.Launcher > "$S/home"
 echo "$flash" > "$S/flash"
 [ "$flash" = 1 ] || rm -rf "$root/mnt/udisk/"*
-[ -z "$free" ] || echo "$free" > "$root/data/.stub-free-bytes"
 printf '%s\n' "I/stub: factory device $serial $model" > "$S/logcat.txt"
 for b in 10 11; do mkdir -p "$root/sys/class/block/mmcblk0p$b"; echo "179:$b" > "$root/sys/class/block/mmcblk0p$b/dev"; done
 [ ! -f "$here/partitions.sh" ] || sh "$here/partitions.sh" "$root"
@@ -59,4 +58,12 @@ printf '%s\n' "$originals" | while read -r id file; do
   mkdir -p "$root$(dirname "$target")"; cp "$file" "$root$target"
 done
 STUB_ROOT=$root sh "$root/system/bin/stub-boot"
+if [ -n "$free" ]; then
+  # A nearly full /data: a tmpfs (in the rig's mount namespace) holding what /data holds plus
+  # BYTES; rig-device stop unmounts it.
+  mv "$root/data" "$root/data.factory"; mkdir -m "$(stat -c %a "$root/data.factory")" "$root/data"
+  mount -t tmpfs -o "mode=$(stat -c %a "$root/data.factory")" tmpfs "$root/data"
+  cp -a "$root/data.factory/." "$root/data/"; rm -rf "$root/data.factory"
+  mount -o "remount,size=$(( $(df -B1 --output=used "$root/data" | tail -n 1) + free ))" "$root/data"
+fi
 echo "device-init: $root ($serial, $model)"

@@ -93,7 +93,7 @@ namespace TalleTor.Tests
         [Fact]
         public void LowSpaceOnTheHeadUnitChangesNothing()
         {
-            RigFixture.Stub("rig-device", "restart --data-free 1000");
+            RigFixture.Stub("rig-device", "restart --data-free 1000000");
             string settings = rig.Bundle.Get("settings").target, original = Bundle.HashFile(rig.Device(settings));
             using (AdbTransport adb = rig.Connect())
             {

@@ -10,8 +10,7 @@ import java.util.HashSet;
  * TalleTor's helper on the head unit, run as
  * CLASSPATH=<jar> app_process / TalleTorHelper <verb> ...
  * hash <file>...                  one "<sha256> <file>" line per file
- * space <dir>                     free bytes of that file system (digits only); under /data the
- *                                 stand-in's /data/.stub-free-bytes quota wins when present
+ * space <dir>                     free bytes of that file system (digits only)
  * verify-restore <dir> <indexSha> exit 0 when <dir>/index.txt hashes to indexSha and every
  *                                 "sha256|size|name" line matches its file
  */
@@ -52,13 +51,7 @@ public final class TalleTorHelper {
         return hex.toString();
     }
 
-    static long space(String dir) throws Exception {
-        File quota = new File("/data/.stub-free-bytes");
-        String canonical = new File(dir).getCanonicalPath();
-        if (quota.isFile() && (canonical.equals("/data") || canonical.startsWith("/data/"))) {
-            BufferedReader reader = new BufferedReader(new FileReader(quota));
-            try { return Long.parseLong(reader.readLine().trim()); } finally { reader.close(); }
-        }
+    static long space(String dir) {
         return new File(dir).getUsableSpace();
     }
 
