@@ -61,7 +61,7 @@ STUB_ROOT=$root sh "$root/system/bin/stub-boot"
 if [ -n "$free" ]; then
   # A nearly full /data: a tmpfs (in the rig's mount namespace) holding what /data holds plus
   # BYTES; rig-device stop unmounts it.
-  mv "$root/data" "$root/data.factory"; mkdir -m "$(stat -c %a "$root/data.factory")" "$root/data"
+  mv "$root/data" "$root/data.factory"; mkdir "$root/data"
   mount -t tmpfs -o "mode=$(stat -c %a "$root/data.factory")" tmpfs "$root/data"
   cp -a "$root/data.factory/." "$root/data/"; rm -rf "$root/data.factory"
   mount -o "remount,size=$(( $(df -B1 --output=used "$root/data" | tail -n 1) + free ))" "$root/data"
