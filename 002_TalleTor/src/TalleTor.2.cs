@@ -461,8 +461,11 @@ printf '%s\n' WELT_REBOOT_SAFE
             Connection rootFailure = new Connection { RootFails = true };
             Reject(delegate { RootConsole.Execute(delegate { return rootFailure; }, "192.168.1.10", command); }, "root request failure");
             Check(!rootFailure.Calls.Contains("execute") && rootFailure.Disposed, "no command after root failure");
-            // The factory throws if called, proving the IP is rejected before connecting.
-            Reject(delegate { RootConsole.Execute(delegate { throw new Exception("factory must not run"); }, "1.2.3.4;reboot", command); }, "invalid IP");
+            // A working connection is offered and must stay unused, proving the IP is rejected
+            // before connecting.
+            Connection unused = new Connection();
+            Reject(delegate { RootConsole.Execute(delegate { return unused; }, "1.2.3.4;reboot", command); }, "invalid IP");
+            Check(unused.Calls.Count == 0, "no connection for an invalid IP");
             foreach (string invalid in new[] { "", "  ", "a\0b", new string('x', 2049), new string('ж', 1025) })
                 Reject(delegate { RootConsole.ValidateCommand(invalid); }, "invalid/oversized command");
             string nonce = new string('a', 32), marker = "WELT_CONSOLE_EXIT_" + nonce + "=";

@@ -246,8 +246,10 @@ internal static class SessionLog {
 			primary.Flush(true);
 			var target = System.IO.Path.Combine(directory,"journal.log");
 			// The existing content is copied before appending, so the backup holds the whole
-			// session and not just later lines.
-			System.IO.File.Copy(FilePath,target,true);
+			// session and not just later lines. The source is opened sharing write access,
+			// because this process keeps its own write handle on it.
+			using (var source = new System.IO.FileStream(FilePath,System.IO.FileMode.Open,System.IO.FileAccess.Read,System.IO.FileShare.ReadWrite))
+			using (var copy = new System.IO.FileStream(target,System.IO.FileMode.Create,System.IO.FileAccess.Write)) source.CopyTo(copy);
 			mirror = new System.IO.FileStream(target,System.IO.FileMode.Append,System.IO.FileAccess.Write,System.IO.FileShare.Read,4096,System.IO.FileOptions.WriteThrough);
 			mirrorWriter = new System.IO.StreamWriter(mirror,new UTF8Encoding(false)) { AutoFlush = true };
 			Write("Копия журнала подключена: " + target);
@@ -262,7 +264,10 @@ internal static class SessionLog {
 			if (mirrorWriter != null) {
 				mirrorWriter.Flush();
 				mirror.Flush(true);
-			} else System.IO.File.Copy(FilePath,System.IO.Path.Combine(directory,"journal.log"),true);
+			} else {
+				using (var source = new System.IO.FileStream(FilePath,System.IO.FileMode.Open,System.IO.FileAccess.Read,System.IO.FileShare.ReadWrite))
+				using (var copy = new System.IO.FileStream(System.IO.Path.Combine(directory,"journal.log"),System.IO.FileMode.Create,System.IO.FileAccess.Write)) source.CopyTo(copy);
+			}
 		}
 	}
 
