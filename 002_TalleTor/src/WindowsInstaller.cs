@@ -246,10 +246,8 @@ internal static class SessionLog {
 			primary.Flush(true);
 			var target = System.IO.Path.Combine(directory,"journal.log");
 			// The existing content is copied before appending, so the backup holds the whole
-			// session and not just later lines. The source is opened sharing write access,
-			// because this process keeps its own write handle on it.
-			using (var source = new System.IO.FileStream(FilePath,System.IO.FileMode.Open,System.IO.FileAccess.Read,System.IO.FileShare.ReadWrite))
-			using (var copy = new System.IO.FileStream(target,System.IO.FileMode.Create,System.IO.FileAccess.Write)) source.CopyTo(copy);
+			// session and not just later lines.
+			CopyJournal(target);
 			mirror = new System.IO.FileStream(target,System.IO.FileMode.Append,System.IO.FileAccess.Write,System.IO.FileShare.Read,4096,System.IO.FileOptions.WriteThrough);
 			mirrorWriter = new System.IO.StreamWriter(mirror,new UTF8Encoding(false)) { AutoFlush = true };
 			Write("Копия журнала подключена: " + target);
@@ -264,11 +262,15 @@ internal static class SessionLog {
 			if (mirrorWriter != null) {
 				mirrorWriter.Flush();
 				mirror.Flush(true);
-			} else {
-				using (var source = new System.IO.FileStream(FilePath,System.IO.FileMode.Open,System.IO.FileAccess.Read,System.IO.FileShare.ReadWrite))
-				using (var copy = new System.IO.FileStream(System.IO.Path.Combine(directory,"journal.log"),System.IO.FileMode.Create,System.IO.FileAccess.Write)) source.CopyTo(copy);
-			}
+			} else CopyJournal(System.IO.Path.Combine(directory,"journal.log"));
 		}
+	}
+
+	static void CopyJournal(string target) {
+		// The source is opened sharing write access, because this process keeps its own write
+		// handle on it.
+		using (var source = new System.IO.FileStream(FilePath,System.IO.FileMode.Open,System.IO.FileAccess.Read,System.IO.FileShare.ReadWrite))
+		using (var copy = new System.IO.FileStream(target,System.IO.FileMode.Create,System.IO.FileAccess.Write)) source.CopyTo(copy);
 	}
 
 	public static void Close() {
