@@ -5,13 +5,13 @@ set -euo pipefail
 cd "$(dirname "$0")"
 out=build
 mkdir -p "$out/tools" "$out/helper"
-dotnet build 001_TalleTor/WeltAdbTransfer.csproj -c Release -o "$out/tools" -nologo -v q
+dotnet build WeltAdbTransfer/WeltAdbTransfer.csproj -c Release -o "$out/tools" -nologo -v q
 dotnet build stubs/adb-exe/adb.csproj -c Release -o "$out/tools" -nologo -v q
-javac --release 8 -d "$out/helper" 002_TalleTor/payload/helper/*.java
-python3 002_TalleTor/payload/pack.py "$out/PayloadBundle.zip" --adb "$out/tools/adb.exe" \
+javac --release 8 -d "$out/helper" TalleTor/payload/helper/*.java
+python3 TalleTor/payload/pack.py "$out/PayloadBundle.zip" --adb "$out/tools/adb.exe" \
   --welt "$out/tools/WeltAdbTransfer.dll" --classes "$out/helper"
 dotnet build tests/TalleTor.Tests/TalleTor.Tests.csproj -c Release -nologo -v q
-bin=002_TalleTor/bin/Release/net48
+bin=TalleTor/bin/Release/net48
 gcc -shared -fPIC -O2 -o "$bin/libtalletor-kernel32.so" stubs/kernel32/kernel32.c
 cp "$bin/libtalletor-kernel32.so" tests/TalleTor.Tests/bin/Release/net48/
 if [ "${1:-}" = test ]; then

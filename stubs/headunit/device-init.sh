@@ -8,7 +8,7 @@
 # (an APK placeholder without a target is preinstalled as a user app).
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
-manifest="$here/../../002_TalleTor/payload/manifest.json"
+manifest="$here/../../TalleTor/payload/manifest.json"
 root=${1:?usage: device-init.sh <deviceRoot> [options]}; shift
 serial=TU0000000001 model=CQ1301 flash=1 free= originals= props=
 fingerprint=HeadUnit/full_j6headunit/j6headunit:6.0.1/M4B30Z/29:user/dev-keys
