@@ -253,18 +253,18 @@ namespace TalleTor {
         /// </summary>
         private static void HostRequest(
             NetworkStream stream, string service) {
-            byte[] service_bytes = Utf8.GetBytes(service);
+            byte[] serviceBytes = Utf8.GetBytes(service);
             // 65535 is the largest length 4 hex digits can express.
-            if (service_bytes.Length > 65535) {
+            if (serviceBytes.Length > 65535) {
                 throw new ArgumentException("ADB service request is too long.");
             }
             byte[] length = Encoding.ASCII.GetBytes(
-                service_bytes.Length.ToString(
+                serviceBytes.Length.ToString(
                     "X4", CultureInfo.InvariantCulture));
-            byte[] request = new byte[service_bytes.Length + 4];
+            byte[] request = new byte[serviceBytes.Length + 4];
             Buffer.BlockCopy(length, 0, request, 0, 4);
             Buffer.BlockCopy(
-                service_bytes, 0, request, 4, service_bytes.Length);
+                serviceBytes, 0, request, 4, serviceBytes.Length);
             stream.Write(request, 0, request.Length);
             string status = Encoding.ASCII.GetString(ReadExact(stream, 4));
             if (status == "OKAY") {

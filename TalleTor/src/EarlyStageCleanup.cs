@@ -22,10 +22,10 @@ namespace TalleTor {
     if(matches.Count==0)continue;
     // Two reports in one message are ambiguous, so no text is produced.
     if(matches.Count!=1)return null;
-    var Gv=new long[6];
+    var figures=new long[6];
     // TryParse fails on digit strings too large for long.
-    for(int j=0;j<6;j++)if(!Int64.TryParse(matches[0].Groups[j+1].Value,out Gv[j]))return null;
-    long data=Gv[0],system=Gv[1],dataFree=Gv[2],dataRequired=Gv[3],systemFree=Gv[4],systemRequired=Gv[5];
+    for(int j=0;j<6;j++)if(!Int64.TryParse(matches[0].Groups[j+1].Value,out figures[j]))return null;
+    long data=figures[0],system=figures[1],dataFree=figures[2],dataRequired=figures[3],systemFree=figures[4],systemRequired=figures[5];
     // The deficits must agree with the figures: data_free=100 and data_required=250 must give
     // data=150. Two zero deficits mean no shortage.
     if(data!=Math.Max(0,dataRequired-dataFree)||system!=Math.Max(0,systemRequired-systemFree)||(data==0&&system==0))return null;

@@ -185,8 +185,8 @@ namespace TalleTor {
             return output;
         }
         private void RequireRemoteSpace(long needed) {
-            string script=AdbTransport.ShellQuote(adb.Stage);
-            string value=adb.Shell("CLASSPATH="+AdbTransport.ShellQuote(adb.Stage+"/TalleTorHelper.jar")+" app_process / TalleTorHelper space "+script,15000).Trim();
+            string quotedStage=AdbTransport.ShellQuote(adb.Stage);
+            string value=adb.Shell("CLASSPATH="+AdbTransport.ShellQuote(adb.Stage+"/TalleTorHelper.jar")+" app_process / TalleTorHelper space "+quotedStage,15000).Trim();
             long free;
             // NumberStyles.None accepts digits only, so any sign, separator or text fails.
             if (!long.TryParse(value,NumberStyles.None,CultureInfo.InvariantCulture,out free)) throw new IOException("Не удалось определить свободное место на ГУ для возврата " + Title + ".");

@@ -185,7 +185,7 @@ namespace TalleTor {
 				Require(micMigration.SequenceEqual(new[] {
 					bundle.Get("mic-gain").file }),
 					"Only the Bluetooth library is uploaded for new firmware options");
-				var mgr01Selection = new[] { "mic-gain", "hide-apps" };
+				var micGainSelection = new[] { "mic-gain", "hide-apps" };
 				var micProfile = new DeviceIdentity { model = "CQ1301",
 					fingerprint = "HeadUnit/full_j6headunit/j6headunit:6.0.1/M4B30Z/29:user/dev-keys" };
 				var apkHashes = new System.Collections.Generic.HashSet<string>();
@@ -196,7 +196,7 @@ namespace TalleTor {
 						fingerprint = "HeadUnit/full_j6headunit/j6headunit:6.0.1/M4B30Z/66:user/dev-keys" },
 					new DeviceIdentity { model = "CQ1301-AA",
 						fingerprint = "HeadUnit/full_j6headunit/j6headunit:6.0.1/M4B30Z/66:user/dev-keys" } }) {
-					string[] selected = AdbTransport.PayloadEntries(bundle, mgr01Selection,
+					string[] selected = AdbTransport.PayloadEntries(bundle, micGainSelection,
 						apkHashes, widebandProfile);
 					Require(selected.SequenceEqual(new[] { bundle.Get("mic-gain-wbs").file }),
 						"The selected firmware receives the wideband variant only");
@@ -206,14 +206,14 @@ namespace TalleTor {
 							"HeadUnit/full_j6headunit/j6headunit:6.0.1/M4B30Z/29:user/dev-keys" },
 						new DeviceIdentity { model = "CQ1301", fingerprint =
 							"HeadUnit/full_j6headunit/j6headunit:6.0.1/M4B30Z/66:user/dev-keys".Replace("/66:", "/67:") } }) {
-					string[] selected = AdbTransport.PayloadEntries(bundle, mgr01Selection,
+					string[] selected = AdbTransport.PayloadEntries(bundle, micGainSelection,
 						apkHashes, unrelatedProfile);
 					Require(selected.SequenceEqual(new[] { bundle.Get("mic-gain").file }),
 						"Another Bluetooth profile retains the original variant");
 				}
 				// The skip for an identical component also applies when the wideband variant would
 				// be chosen.
-				Require(!AdbTransport.PayloadEntries(bundle, mgr01Selection,
+				Require(!AdbTransport.PayloadEntries(bundle, micGainSelection,
 					new System.Collections.Generic.HashSet<string>(new[] { "mic-gain" }),
 					micProfile).Any(),
 				"Identical wideband microphone update does not upload");

@@ -361,9 +361,9 @@ printf '%s\n' WELT_REBOOT_SAFE
                 // The first half of the limit keeps the start of the stream, and the rest keeps
                 // its newest end. The exit marker at the end survives a flood. With 65536, that is
                 // 32768 head chars plus up to 32768 tail chars.
-                int headBytes = Math.Min(text.Length, limit / 2 - first.Length);
-                if (headBytes > 0) first.Append(text, 0, headBytes);
-                if (headBytes < text.Length) tail.Append(text, headBytes, text.Length - headBytes);
+                int headChars = Math.Min(text.Length, limit / 2 - first.Length);
+                if (headChars > 0) first.Append(text, 0, headChars);
+                if (headChars < text.Length) tail.Append(text, headChars, text.Length - headChars);
                 // Drops the oldest tail characters so head plus tail never exceed the limit.
                 if (tail.Length > limit - first.Length) tail.Remove(0, tail.Length - (limit - first.Length));
             }

@@ -57,7 +57,7 @@ namespace TalleTor
 
         public void Capture(AdbTransport adb, Bundle bundle)
         {
-            string stage = null;
+            string remoteCatalog = null;
             try
             {
                 var parameters = new List<Dictionary<string, object>>();
@@ -79,16 +79,16 @@ namespace TalleTor
                 report["selectedParameters"] = parameters;
                 report["device"] = adb.Identity;
 
-                // stage is assigned only here, so the finally block deletes the remote file only
-                // once an upload may have started.
-                stage = adb.Stage + "/telemetry-readers.json";
+                // remoteCatalog is assigned only here, so the finally block deletes the remote file
+                // only once an upload may have started.
+                remoteCatalog = adb.Stage + "/telemetry-readers.json";
                 Payload catalog = bundle.Get("telemetry-readers");
-                adb.Push(bundle.FilePath(catalog.file), stage);
+                adb.Push(bundle.FilePath(catalog.file), remoteCatalog);
                 // The collector runs only on a catalog whose remote hash matches the manifest.
-                if (!string.Equals(adb.RemoteHash(stage), catalog.sha256, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(adb.RemoteHash(remoteCatalog), catalog.sha256, StringComparison.OrdinalIgnoreCase))
                     throw new IOException("Snapshot catalog upload hash mismatch");
                 string runCommand = "CLASSPATH=" + AdbTransport.ShellQuote(adb.Stage + "/TalleTorHelper.jar") +
-                    " app_process / WeltTelemetryCollector " + AdbTransport.ShellQuote(stage);
+                    " app_process / WeltTelemetryCollector " + AdbTransport.ShellQuote(remoteCatalog);
                 string raw = adb.Shell(runCommand, 45000).Trim();
                 report["vehicle"] = json.DeserializeObject(raw);
                 log("Снимок данных автомобиля подготовлен с согласия пользователя.");
@@ -100,7 +100,7 @@ namespace TalleTor
             }
             finally
             {
-                if (stage != null) { try { adb.Shell("rm -f " + AdbTransport.ShellQuote(stage), 10000); } catch { } }
+                if (remoteCatalog != null) { try { adb.Shell("rm -f " + AdbTransport.ShellQuote(remoteCatalog), 10000); } catch { } }
             }
         }
 
