@@ -14,7 +14,7 @@ namespace TalleTor {
    for(Exception e=error;e!=null&&depth++<32;e=e.InnerException){
     string message=e.Message??"";
     // These markers anywhere in the chain suppress the space message.
-    if(message.Contains("WELT_PROCESS_INTERRUPTED")||message.Contains("WELT_POSTBOOT_CHECK_FAILED")||message.Contains("WELT_REBOOT_BLOCKED"))return null;
+    if(message.Contains(ProcessFailure.Marker)||message.Contains(ProcessFailure.PostBootMarker)||message.Contains(RebootSafety.BlockedMarker))return null;
    }
    depth=0;
    for(Exception e=error;e!=null&&depth++<32;e=e.InnerException){
@@ -122,7 +122,7 @@ printf '%s\n' WELT_EARLY_STAGE_REMOVED
    // preserve prints its reason and exits 0, so a failed check leaves the directory in place
    // rather than failing the command. The values are quoted with Q, while set -u rejects any unset
    // variable.
-   return "set -eu\nstage="+Q(stage)+"\nowner="+Q(owner)+"\nexpected_fingerprint="+Q(fingerprint)+"\nexpected_model="+Q(model)+"\npreserve() { printf 'WELT_STAGE_PRESERVED %s\\n' \"$1\"; exit 0; }\ncontext() {\n  [ \"$(id -u)\" = 0 ] || preserve uid\n  [ -d \"$stage\" ] && [ ! -L \"$stage\" ] || preserve directory\n  [ \"$(readlink -f \"$stage\")\" = \"$stage\" ] || preserve canonical\n  [ -f \"$stage/.client-owner\" ] && [ ! -L \"$stage/.client-owner\" ] || preserve owner-file\n  [ \"$(cat \"$stage/.client-owner\")\" = \"$owner\" ] || preserve owner\n  [ \"$(getprop ro.product.model)\" = \"$expected_model\" ] && [ \"$(getprop ro.build.fingerprint)\" = \"$expected_fingerprint\" ] || preserve identity\n  [ \"$(getprop ro.build.version.sdk)\" = 23 ] && [ \"$(getprop ro.product.cpu.abi)\" = armeabi-v7a ] || preserve profile\n  for evidence in backups backup-job holds reboot.blocked rootfs.reboot-check adb-transaction adb-autostart.restore.manual-boot; do\n    [ ! -e \"$stage/$evidence\" ] && [ ! -L \"$stage/$evidence\" ] || preserve recovery-context\n  done\n}\n";
+   return "set -eu\nstage="+Q(stage)+"\nowner="+Q(owner)+"\nexpected_fingerprint="+Q(fingerprint)+"\nexpected_model="+Q(model)+"\n"+Context;
   }
   static string ScriptPath(string entry){
    if(entry==null||!Regex.IsMatch(entry,@"\A\.early-cleanup-[a-f0-9]{32}\.sh\z"))throw new IOException("Некорректное имя сценария очистки.");
@@ -137,14 +137,14 @@ printf '%s\n' WELT_EARLY_STAGE_REMOVED
   public static string PrepareCommand(string stage,string owner,string fingerprint,string model,string entry){
    string scriptPath=ScriptPath(entry);
    // This fails if the cleanup script name is already taken on the device.
-   return ShortCommand(Header(stage,owner,fingerprint,model)+"context\n[ -f \"$stage/TalleTorHelper.jar\" ] && [ ! -L \"$stage/TalleTorHelper.jar\" ] || preserve helper-type\n[ ! -e "+scriptPath+" ] && [ ! -L "+scriptPath+" ] || preserve cleanup-script-exists\nprintf '%s\\n' WELT_EARLY_CLEANUP_READY");
+   return ShortCommand(Header(stage,owner,fingerprint,model)+"context\n"+CheckHelper+"[ ! -e "+scriptPath+" ] && [ ! -L "+scriptPath+" ] || preserve cleanup-script-exists\nprintf '%s\\n' WELT_EARLY_CLEANUP_READY");
   }
   public static string RunCommand(string stage,string owner,string fingerprint,string model,string entry,string scriptHash,string helperHash){
    if(scriptHash==null||!Regex.IsMatch(scriptHash,@"\A[a-f0-9]{64}\z")||helperHash==null||!Regex.IsMatch(helperHash,@"\A[a-f0-9]{64}\z"))throw new IOException("Не подтверждена контрольная сумма сценария очистки.");
    string scriptPath=ScriptPath(entry);
    // The helper jar is hashed before it is used to hash the script, and the script runs only after
    // both match.
-   return ShortCommand(Header(stage,owner,fingerprint,model)+"verified() {\n  [ -f \"$1\" ] && [ ! -L \"$1\" ] || preserve resource-type\n  if value=$(CLASSPATH=\"$stage/TalleTorHelper.jar\" app_process / TalleTorHelper hash \"$1\"); then :; else exit \"$?\"; fi\n  value=${value%% *}\n  [ \"$value\" = \"$2\" ] || preserve resource-hash\n}\ncontext\n[ -f \"$stage/TalleTorHelper.jar\" ] && [ ! -L \"$stage/TalleTorHelper.jar\" ] || preserve helper-type\nverified \"$stage/TalleTorHelper.jar\" "+Q(helperHash)+"\nverified "+scriptPath+" "+Q(scriptHash)+"\nsh "+scriptPath);
+   return ShortCommand(Header(stage,owner,fingerprint,model)+Verify+"context\n"+CheckHelper+"verified "+HelperFile+" "+Q(helperHash)+"\nverified "+scriptPath+" "+Q(scriptHash)+"\nsh "+scriptPath);
   }
   public static string Command(string stage,string owner,string fingerprint,string model,IDictionary<string,string> required,IDictionary<string,string> optional,string cleanupScript=null){
    string header=Header(stage,owner,fingerprint,model);

@@ -70,8 +70,8 @@ namespace TalleTor {
         }
         public static bool Supports(DeviceIdentity identity) {
             return identity != null && (identity.model == "CQ1301" || identity.model == "CQ1301-AA") &&
-                (identity.fingerprint == "HeadUnit/full_j6headunit/j6headunit:6.0.1/M4B30Z/29:user/dev-keys" ||
-                 identity.fingerprint == "HeadUnit/full_j6headunit/j6headunit:6.0.1/M4B30Z/66:user/dev-keys");
+                (identity.fingerprint == BuildFingerprint + "29:user/dev-keys" ||
+                 identity.fingerprint == BuildFingerprint + "66:user/dev-keys");
         }
         public void Apply(bool sendTelemetry) {
             RequireTarget();
@@ -121,7 +121,7 @@ namespace TalleTor {
                     progress(step="Скачивание и проверка резервной копии на компьютере");
                     // checked makes an overflowing sum throw instead of wrapping. 16 MiB is added
                     // as a margin.
-                    LocalStorage.RequireSpace(BackupDirectory,checked(backup.Sum(entry => entry.Size) + 16 * MiB),"скачивание копии " + Title,log);
+                    LocalStorage.RequireSpace(BackupDirectory,checked(backup.Sum(entry => entry.Size) + LocalStorage.ReserveBytes),"скачивание копии " + Title,log);
                     // The index comes first, and its entries must agree with the announced sizes
                     // and hashes before the large images are pulled.
                     Download(backup.First(entry => entry.Name==IndexPath));

@@ -205,7 +205,7 @@ namespace TalleTor {
 						new DeviceIdentity { model = "CQ1301-AA", fingerprint =
 							"HeadUnit/full_j6headunit/j6headunit:6.0.1/M4B30Z/29:user/dev-keys" },
 						new DeviceIdentity { model = "CQ1301", fingerprint =
-							"HeadUnit/full_j6headunit/j6headunit:6.0.1/M4B30Z/66:user/dev-keys".Replace("/66:", "/67:") } }) {
+							"HeadUnit/full_j6headunit/j6headunit:6.0.1/M4B30Z/67:user/dev-keys" } }) {
 					string[] selected = AdbTransport.PayloadEntries(bundle, micGainSelection,
 						apkHashes, unrelatedProfile);
 					Require(selected.SequenceEqual(new[] { bundle.Get("mic-gain").file }),

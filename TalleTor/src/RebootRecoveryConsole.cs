@@ -61,7 +61,7 @@ namespace TalleTor
             // Exactly one bare WELT_REBOOT_SAFE line is required. A blocked marker or a WELT_ERROR
             // line anywhere rejects the whole result, even if SAFE is present.
             if (IsBlocked(result) || result == null || HasMarkerLine(result, "WELT_ERROR") || Regex.Matches(result, "(?m)^WELT_REBOOT_SAFE\\r?$").Count != 1)
-                throw new IOException("WELT_REBOOT_BLOCKED: безопасное состояние /system не подтверждено. Автоперезагрузка заблокирована.");
+                throw new IOException(BlockedMarker + ": безопасное состояние /system не подтверждено. Автоперезагрузка заблокирована.");
             int[] systemCounts = new int[Namespaces.Length]; int[] rootfsCounts = new int[Namespaces.Length]; int rootfsMarkers = 0; string rootfsBlock = null;
             string normalized = result.Replace("\r", "");
             foreach (string line in normalized.Split('\n'))
@@ -84,21 +84,21 @@ namespace TalleTor
                     string block = line.Substring(prefix.Length);
                     // All namespaces must report the same root block; p10 in one and p11 in
                     // another is rejected.
-                    if (rootfsBlock != null && rootfsBlock != block) throw new IOException("WELT_REBOOT_BLOCKED: корневые разделы в проверках не совпадают.");
+                    if (rootfsBlock != null && rootfsBlock != block) throw new IOException(BlockedMarker + ": корневые разделы в проверках не совпадают.");
                     rootfsBlock = block; rootfsCounts[index]++; accepted = true; break;
                 }
-                if (!accepted) throw new IOException("WELT_REBOOT_BLOCKED: неподтверждённое состояние раздела: " + line);
+                if (!accepted) throw new IOException(BlockedMarker + ": неподтверждённое состояние раздела: " + line);
             }
             // The script prints the requirement at most once; a repeat means the output is not the
             // single expected run.
-            if (rootfsMarkers > 1) throw new IOException("WELT_REBOOT_BLOCKED: повторное требование проверки корневого раздела.");
+            if (rootfsMarkers > 1) throw new IOException(BlockedMarker + ": повторное требование проверки корневого раздела.");
             for (int index = 0; index < Namespaces.Length; index++)
             {
-                if (systemCounts[index] != 1) throw new IOException("WELT_REBOOT_BLOCKED: отсутствует однозначная проверка /system для " + Namespaces[index] + ".");
+                if (systemCounts[index] != 1) throw new IOException(BlockedMarker + ": отсутствует однозначная проверка /system для " + Namespaces[index] + ".");
                 // A rootfs line per namespace is needed only when the script printed the
                 // check-required marker. With it, a valid result has 1 required line, 3 system
                 // lines and 3 rootfs lines on the same block.
-                if (rootfsCounts[index] != rootfsMarkers) throw new IOException("WELT_REBOOT_BLOCKED: отсутствует однозначная проверка корневого раздела для " + Namespaces[index] + ".");
+                if (rootfsCounts[index] != rootfsMarkers) throw new IOException(BlockedMarker + ": отсутствует однозначная проверка корневого раздела для " + Namespaces[index] + ".");
             }
         }
 
@@ -107,7 +107,7 @@ namespace TalleTor
             // The stage path is pasted inside single quotes in the script, so only letters, digits
             // and hyphens are allowed after the fixed prefix.
             if (stage == null || !Regex.IsMatch(stage, "^/data/local/tmp/talletor-[A-Za-z0-9-]+$"))
-                throw new IOException("WELT_REBOOT_BLOCKED: неизвестен каталог проверяемой сессии.");
+                throw new IOException(BlockedMarker + ": неизвестен каталог проверяемой сессии.");
             // The script confirms root, then rejects a persistent reboot.blocked marker. It then
             // checks that /system, and / when rootfs.reboot-check exists, are each mounted exactly
             // once as ro ext4 with ro superblock options. The check runs in the mount namespaces

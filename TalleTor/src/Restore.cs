@@ -162,7 +162,7 @@ namespace TalleTor {
                         outputBytes = checked(outputBytes + item.Length);
                     }
                     LocalStorage.RequireSpace(
-                        Root, checked(outputBytes + 16L * 1024 * 1024),
+                        Root, checked(outputBytes + LocalStorage.ReserveBytes),
                         "распаковка встроенных ресурсов", progress);
                     foreach (System.IO.Compression.ZipArchiveEntry item in archive.Entries) {
                         string entry = item.FullName.Replace('\\', '/');

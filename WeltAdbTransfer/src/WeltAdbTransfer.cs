@@ -278,7 +278,7 @@ public static void RequireSafe(string result) {
                 matched = true;
                 break;
             }
-            string rootPrefix = "WELT_ROOTFS_RO " + Namespaces[i] + " count=1 fs=ext4 mount=ro super=ro device=/dev/block/mmcblk0p";
+            string rootPrefix = "WELT_ROOTFS_RO " + Namespaces[i] + MountDetails + RootfsDevicePrefix;
             if (line == rootPrefix + "10" || line == rootPrefix + "11") {
                 string suffix = line.Substring(rootPrefix.Length);
                 // Every namespace must report the same root device suffix, either 10 or 11.
