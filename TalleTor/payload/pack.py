@@ -10,7 +10,7 @@ originalHashes from the head unit stand-in's factory files (stubs/headunit/devic
 the component table of scripts/payload-rules.sh; both are rewritten in place when they change.
 The zip holds manifest.json, every manifest file and payload/experimental/** in sorted order,
 dated 1980-01-01, mode 0644, deflate level 9. --repin writes the zip's SHA-256 into
-src/Restore.cs (3 places) and src/Program.cs (1 place).
+src/Bundle.cs (3 places) and src/Program.cs (1 place).
 """
 import argparse, hashlib, json, os, re, subprocess, sys, tempfile, zipfile
 
@@ -90,7 +90,7 @@ def rules_table(entries, contents):
 
 def repin(digest):
     src = os.path.join(os.path.dirname(HERE), 'src')
-    for name, count in (('Restore.cs', 3), ('Program.cs', 1)):
+    for name, count in (('Bundle.cs', 3), ('Program.cs', 1)):
         path = os.path.join(src, name)
         text = read(path).decode('utf-8')
         pins = re.findall(r'"([0-9a-f]{64})"', text)
